@@ -160,8 +160,16 @@ namespace Cognex.DataMan.SetupTool.DmccFirmwareUpdate
                        new object[2] { this, new UpdateFailedEventArgs(exception) },
                        _logger);
 
+                // Connect may have succeeded before the check failed; the connection is not kept.
+                if (m_DMSystem != null && m_DMSystem.State == ConnectionState.Connected)
+                    m_DMSystem.Disconnect();
+
                 return;
             }
+
+            // Running is set before the worker starts, so that a Cancel made right after this call
+            // is not overwritten.
+            m_State = DmccEventTaskStatus.Running;
 
             // The upload runs on its own thread because SendCommand with the firmware payload
             // blocks until the whole file has been sent.
@@ -234,25 +242,24 @@ namespace Cognex.DataMan.SetupTool.DmccFirmwareUpdate
         ///</summary>
         private void FirmwareUpdateThreadWorker()
         {
-            // Running is set here on the worker thread rather than in StartFirmwareUpdate, so
-            // State keeps its previous value until the thread begins.
-            m_State = DmccEventTaskStatus.Running;
-            string userName = WindowsIdentity.GetCurrent().Name;
-            string hostName = Dns.GetHostEntry(Dns.GetHostName()).HostName;
-            // Each quoted field is escaped so that embedded quotes, tabs, newlines, pipes or
-            // backslashes cannot split the command line.
-            string fileDate = EscapeDmccPayload(File.GetCreationTime(m_FirmwareFileName).ToLongDateString());
-            string fileUser = EscapeDmccPayload("SDK_upload_" + userName + "@" + hostName);
-            string fileName = EscapeDmccPayload(Path.GetFileName(m_FirmwareFileName));
-
-            string command = "FIRMWARE.LOAD " +                 // creating a new firmware file
-                m_FirmwareBytes.Length + " " +                  // specifying the size of the file
-                 "\"" + fileDate + "\" " +                      // date of the file
-                 "\"" + fileUser + "\" " +                      // indicating the user and host machine
-                 "\"" + fileName + "\"";                        // and the filename, provides clues to sys. tracing
-
+            // The host name lookup and the path handling are inside the try, so that their
+            // exceptions are reported as failures rather than ending the process.
             try
             {
+                string userName = WindowsIdentity.GetCurrent().Name;
+                string hostName = Dns.GetHostEntry(Dns.GetHostName()).HostName;
+                // Each quoted field is escaped so that embedded quotes, tabs, newlines, pipes or
+                // backslashes cannot split the command line.
+                string fileDate = EscapeDmccPayload(File.GetCreationTime(m_FirmwareFileName).ToLongDateString());
+                string fileUser = EscapeDmccPayload("SDK_upload_" + userName + "@" + hostName);
+                string fileName = EscapeDmccPayload(Path.GetFileName(m_FirmwareFileName));
+
+                string command = "FIRMWARE.LOAD " +                 // creating a new firmware file
+                    m_FirmwareBytes.Length + " " +                  // specifying the size of the file
+                     "\"" + fileDate + "\" " +                      // date of the file
+                     "\"" + fileUser + "\" " +                      // indicating the user and host machine
+                     "\"" + fileName + "\"";                        // and the filename, provides clues to sys. tracing
+
                 // Progress and completion are reported through status events.
 #pragma warning disable 168
                 DmccResponse response = m_DMSystem.SendCommand(command, m_FirmwareBytes);

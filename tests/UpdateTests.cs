@@ -65,6 +65,11 @@ namespace DmccFirmwareUpdateTests
             run = RunAgainst("NotEnoughSpace", "firmware.bin", new byte[1000], false);
             Assert.IsType<OutOfMemoryException>(run.Failed.Single().Exception);
 
+            // An empty path fails on the worker thread, before the upload.
+            run = RunAgainst("CompletedSuccessfully", "", new byte[1000], false);
+            Assert.IsAssignableFrom<ArgumentException>(run.Failed.Single().Exception);
+            Assert.Equal(DmccFirmwareUpdate.DmccEventTaskStatus.CompletedWithError, run.Updater.State);
+
             run = RunAgainst("Disconnect", "firmware.bin", new byte[1000], false);
             Assert.IsType<SystemDisconnectedException>(run.Failed.First().Exception);
             Assert.Equal(DmccFirmwareUpdate.DmccEventTaskStatus.CompletedWithError, run.Updater.State);
