@@ -360,11 +360,11 @@ namespace Cognex.DataMan.SetupTool.DmccFirmwareUpdate
                     // A message event is raised only when the stage, status or file type differs
                     // from the last one announced.
                     if (!((previousStage == statusEventProperties.stageMessageCode && previousStatus == statusEventProperties.taskStatus) &&
-                          perviousType == statusEventProperties.firmwareFileType))
+                          previousType == statusEventProperties.firmwareFileType))
                      {
                          previousStage = statusEventProperties.stageMessageCode;
                          previousStatus = statusEventProperties.taskStatus;
-                         perviousType = statusEventProperties.firmwareFileType;
+                         previousType = statusEventProperties.firmwareFileType;
 
                          if (MessageArrived != null)
                             EventMarshaller.MarshalEvent(
@@ -434,7 +434,7 @@ namespace Cognex.DataMan.SetupTool.DmccFirmwareUpdate
         private DmccEventTaskStatus m_State;
         StatusEventProperties statusEventProperties = new StatusEventProperties();
         StatusEventProperties statusEventPropertiesLast = new StatusEventProperties();
-        FirmwareFileType perviousType = FirmwareFileType.None;
+        FirmwareFileType previousType = FirmwareFileType.None;
         Stage previousStage = Stage.FirmwareFileUpdate;
         DmccEventTaskStatus previousStatus = DmccEventTaskStatus.CompletedSuccessfully;
         private Logger _logger;
