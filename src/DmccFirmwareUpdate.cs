@@ -143,11 +143,9 @@ namespace Cognex.DataMan.SetupTool.DmccFirmwareUpdate
                 // Subscriptions come before Connect so no status or disconnect event raised during
                 // connection is missed.
                 m_DMSystem.Connect();
-#pragma warning disable 168
                 // The reply is discarded; this command serves only as a connectivity check, and a
                 // timeout after 2000 ms lands in the catch below.
-                DmccResponse response = m_DMSystem.SendCommand("GET DEVICE.TYPE", 2000);
-#pragma warning restore 168
+                m_DMSystem.SendCommand("GET DEVICE.TYPE", 2000);
             }
             catch (Exception exception)
             {
@@ -261,9 +259,7 @@ namespace Cognex.DataMan.SetupTool.DmccFirmwareUpdate
                      "\"" + fileName + "\"";                        // and the filename, provides clues to sys. tracing
 
                 // Progress and completion are reported through status events.
-#pragma warning disable 168
-                DmccResponse response = m_DMSystem.SendCommand(command, m_FirmwareBytes);
-#pragma warning restore 168
+                m_DMSystem.SendCommand(command, m_FirmwareBytes);
             }
 
             catch (Exception exception)

@@ -23,13 +23,6 @@ namespace Cognex.DataMan.SDK
     };
 
     ///<summary>
-    ///The reply to a command.
-    ///</summary>
-    public class DmccResponse
-    {
-    };
-
-    ///<summary>
     ///Carries the XML text of one status event.
     ///</summary>
     public class StatusEventArrivedEventArgs : EventArgs
@@ -113,17 +106,17 @@ namespace Cognex.DataMan.SDK
         ///<summary>
         ///Sends a command and waits at most aTimeoutMs for its reply.
         ///</summary>
-        public DmccResponse SendCommand(string aCommand, int aTimeoutMs)
+        public void SendCommand(string aCommand, int aTimeoutMs)
         {
-            return Send(aCommand, null, aTimeoutMs);
+            Send(aCommand, null, aTimeoutMs);
         }
 
         ///<summary>
         ///Sends a command followed by aData and waits for its reply.
         ///</summary>
-        public DmccResponse SendCommand(string aCommand, byte[] aData)
+        public void SendCommand(string aCommand, byte[] aData)
         {
-            return Send(aCommand, aData, Timeout.Infinite);
+            Send(aCommand, aData, Timeout.Infinite);
         }
 
         ///<summary>
@@ -151,7 +144,7 @@ namespace Cognex.DataMan.SDK
         #region private methods
         // =================================================================
 
-        private DmccResponse Send(string aCommand, byte[] aData, int aTimeoutMs)
+        private void Send(string aCommand, byte[] aData, int aTimeoutMs)
         {
             lock (m_Lock)
             {
@@ -193,7 +186,6 @@ namespace Cognex.DataMan.SDK
                 }
                 if (m_Reply.StartsWith("ERROR"))
                     throw new InvalidOperationException("The reader refused " + aCommand + ": " + m_Reply.Substring(5).Trim());
-                return new DmccResponse();
             }
         }
 
